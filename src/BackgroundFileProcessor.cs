@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Storage;
-using Windows.System.Threading;
 using Windows.UI.Core;
 
 namespace Utilities

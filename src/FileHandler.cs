@@ -5,12 +5,8 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Data.Json;
 using Windows.Storage;
-using Windows.Storage.AccessCache;
 using Windows.Storage.FileProperties;
-using Windows.Storage.Search;
 
 namespace Utilities
 {

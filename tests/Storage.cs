@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Utilities;
+using Windows.Storage;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Utilities.Tests
+{
+    /// <summary>
+    /// The temporary STORAGE_ROOT that every test works in, set before FileHandler is first touched.
+    /// </summary>
+    static class Storage
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "utilities-tests-" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Environment.SetEnvironmentVariable("STORAGE_ROOT", Root);
+            AppDomain.CurrentDomain.ProcessExit += (_, __) => Directory.Delete(Root, true);
+        }
+
+        /// <summary>Writes a file under Root, making its folders, and gives its full path.</summary>
+        public static string Write(string relative, string text)
+        {
+            string path = Path.Combine(Root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>Attaches or removes the drive folder USB1, as a user plugs the drive in or out.</summary>
+        public static string Drive(bool attached)
+        {
+            string path = Path.Combine(Root, "RemovableDevices", "USB1");
+            if (attached)
+                Directory.CreateDirectory(path);
+            else if (Directory.Exists(path))
+                Directory.Delete(path, true);
+            BackgroundFileProcessor.ClearOutFolderCache();
+            return path;
+        }
+
+        public static StorageFolder Folder(StorageFolder folder, params string[] names)
+        {
+            foreach (var name in names)
+                folder = FileHandler.GetFolder(folder, name);
+            return folder;
+        }
+
+        /// <summary>Waits until the background worker has run every queued job.</summary>
+        public static async Task Done()
+        {
+            for (int i = 0; i < 200 && FileHandler.Processor.Remain > 0; i++)
+                await Task.Delay(50);
+            Assert.Equal(0, FileHandler.Processor.Remain);
+        }
+    }
+}
