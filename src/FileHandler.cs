@@ -200,7 +200,7 @@ namespace Utilities
                         // Dictionary.Add throws on a duplicate key, and a short line throws an
                         // index error. Either one ends the whole load at that line, and the
                         // entries added before it are kept.
-                        lang_strings.Add(s[0].Replace("\\n", "\n"), s[(int)lang].Replace("\\n", "\n"));
+                        lang_strings.Add(s[0].Replace("\\n", "\n"), s[(int)lang + 1].Replace("\\n", "\n"));
                     }
                 }
                 catch (Exception e)
