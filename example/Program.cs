@@ -21,8 +21,9 @@ namespace Example
             Console.WriteLine("UsbAvailable " + options.UsbAvailable);
             Console.WriteLine("UsbRoot " + SystemOptions.UsbRoot);
 
-            FileHandler.Processor.Export(FileHandler.GetFolder(FileHandler.DocumentsLibrary(), "Data Files"));
-            FileHandler.Processor.Export(FileHandler.GetFolder(FileHandler.PicturesLibrary(), "Miz21"));
+            FileHandler.Processor.Export(FileHandler.GetFolder(FileHandler.DocumentsLibrary(), "Data Files"), false);
+            FileHandler.Processor.Export(FileHandler.GetFolder(FileHandler.PicturesLibrary(), "Miz21"), false);
+            FileHandler.Processor.Kickoff();
             while (FileHandler.Processor.Remain > 0)
                 await Task.Delay(100);
 

@@ -336,6 +336,8 @@ namespace Utilities
                     // for the next Kickoff.
                     if (todo.Count > 0)
                     {
+                        // This continuation is still the running worker, so it steps aside first.
+                        worker = null;
                         Kickoff();
                     }
                     else
