@@ -52,12 +52,18 @@ namespace Utilities.Tests
             return folder;
         }
 
-        /// <summary>Waits until the background worker has run every queued job.</summary>
-        public static async Task Done()
+        /// <summary>Waits a few seconds at most for the condition, and checks it.</summary>
+        public static async Task Until(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && FileHandler.Processor.Remain > 0; i++)
+            for (int i = 0; i < 100 && !condition(); i++)
                 await Task.Delay(50);
-            Assert.Equal(0, FileHandler.Processor.Remain);
+            Assert.True(condition());
         }
+
+        /// <summary>
+        /// Waits until the background worker has run every queued job and, after its pause, has
+        /// cleared Total, so that it is idle when the next test queues jobs.
+        /// </summary>
+        public static Task Done() => Until(() => FileHandler.Processor.Remain == 0 && FileHandler.Processor.Total == 0);
     }
 }
