@@ -9,8 +9,6 @@ namespace Utilities.Tests
     {
         static BackgroundFileProcessor Processor => FileHandler.Processor;
 
-        static string Real(string relative) => Path.Combine(Storage.Root, relative);
-
         [Fact]
         public async Task DeletesRunInTheBackgroundAndAreCounted()
         {
@@ -29,9 +27,9 @@ namespace Utilities.Tests
             Processor.Kickoff();
             await Storage.Done();
 
-            Assert.False(File.Exists(Real("Documents/bgdelete/f.txt")));
-            Assert.False(Directory.Exists(Real("Documents/bgdelete/tree")));
-            Assert.False(File.Exists(Real("Documents/bgdelete/contents/c.txt")));
+            Assert.False(File.Exists(Storage.Real("Documents/bgdelete/f.txt")));
+            Assert.False(Directory.Exists(Storage.Real("Documents/bgdelete/tree")));
+            Assert.False(File.Exists(Storage.Real("Documents/bgdelete/contents/c.txt")));
         }
 
         [Fact]
@@ -43,12 +41,12 @@ namespace Utilities.Tests
             var folder = Storage.Folder(FileHandler.DocumentsLibrary(), "bgcopy");
 
             await Processor.QueueCopy(Storage.Folder(folder, "tree"), Storage.Folder(folder, "dest"), true);
-            Assert.True(Directory.Exists(Real("Documents/bgcopy/dest/sub")));
+            Assert.True(Directory.Exists(Storage.Real("Documents/bgcopy/dest/sub")));
             Processor.Kickoff();
             await Storage.Done();
 
-            Assert.Equal("new a", File.ReadAllText(Real("Documents/bgcopy/dest/a.txt")));
-            Assert.Equal("b", File.ReadAllText(Real("Documents/bgcopy/dest/sub/b.txt")));
+            Assert.Equal("new a", File.ReadAllText(Storage.Real("Documents/bgcopy/dest/a.txt")));
+            Assert.Equal("b", File.ReadAllText(Storage.Real("Documents/bgcopy/dest/sub/b.txt")));
         }
 
         [Fact]
@@ -78,7 +76,7 @@ namespace Utilities.Tests
             Assert.Equal(1, Processor.Remain);
             Processor.Kickoff();
             await Storage.Done();
-            Assert.False(File.Exists(Real("Documents/twice/f.txt")));
+            Assert.False(File.Exists(Storage.Real("Documents/twice/f.txt")));
         }
 
         [Fact]
@@ -96,8 +94,8 @@ namespace Utilities.Tests
             Aapp.lang_strings.Clear();
 
             Assert.Contains(Processor.Messages, m => m.Message == "c.txt kann nicht gelöscht werden\nEs ist zum Kopieren vorgesehen" && !m.IsCopy);
-            Assert.True(File.Exists(Real("Documents/queued/c.txt")));
-            Assert.True(File.Exists(Real("Documents/queued/to/c.txt")));
+            Assert.True(File.Exists(Storage.Real("Documents/queued/c.txt")));
+            Assert.True(File.Exists(Storage.Real("Documents/queued/to/c.txt")));
         }
 
         [Fact]
@@ -134,8 +132,8 @@ namespace Utilities.Tests
             await Storage.Done();
             Processor.Dispatcher = null;
 
-            Assert.Equal("old", File.ReadAllText(Real("Documents/same/to/s.txt")));
-            Assert.Equal("old", File.ReadAllText(Real("Documents/same/to/o.txt")));
+            Assert.Equal("old", File.ReadAllText(Storage.Real("Documents/same/to/s.txt")));
+            Assert.Equal("old", File.ReadAllText(Storage.Real("Documents/same/to/o.txt")));
             Assert.Equal(messages, Processor.Messages.Count);
         }
 
@@ -150,7 +148,7 @@ namespace Utilities.Tests
             Processor.Dispatcher = new CoreDispatcher();
             Processor.QueueCopy(gone, Storage.Folder(folder, "to"));
             await Processor.Delete(Storage.Folder(folder, "dir"), false);
-            File.Delete(Real("Documents/failing/gone.txt"));
+            File.Delete(Storage.Real("Documents/failing/gone.txt"));
             Storage.Write("Documents/failing/dir/late.txt", "l");
             Processor.Kickoff();
             await Storage.Done();
@@ -158,7 +156,7 @@ namespace Utilities.Tests
 
             Assert.Contains(Processor.Messages, m => m.Message.StartsWith("Cannot copy gone.txt:\n") && m.IsCopy && m.Item == gone);
             Assert.Contains(Processor.Messages, m => m.Message == "Cannot delete folder dir\nIt is not empty" && !m.IsCopy);
-            Assert.True(File.Exists(Real("Documents/failing/dir/late.txt")));
+            Assert.True(File.Exists(Storage.Real("Documents/failing/dir/late.txt")));
         }
     }
 }

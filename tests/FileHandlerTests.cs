@@ -14,13 +14,11 @@ namespace Utilities.Tests
             public static void Restore() => backup_restored = true;
         }
 
-        static string Real(string relative) => Path.Combine(Storage.Root, relative);
-
         [Fact]
         public async Task FoldersAreMadeOrOpenedAndFilesFoundUnderTheLibraries()
         {
             var made = FileHandler.GetFolder(FileHandler.DocumentsLibrary(), "Made");
-            Assert.True(Directory.Exists(Real("Documents/Made")));
+            Assert.True(Directory.Exists(Storage.Real("Documents/Made")));
             Storage.Write("Pictures/Opened/p.jpg", "p");
             var opened = await FileHandler.GetFolderAsync(FileHandler.PicturesLibrary(), "Opened");
 
@@ -40,7 +38,7 @@ namespace Utilities.Tests
             Storage.Drive(true);
             Assert.EndsWith(@"\RemovableDevices\USB1\MIZ-21C", (await FileHandler.GetUSBRootAsync()).Path);
             Assert.EndsWith(@"\RemovableDevices\USB1\MIZ-21C", FileHandler.GetUSBRoot().Path);
-            Assert.True(Directory.Exists(Real("RemovableDevices/USB1/MIZ-21C")));
+            Assert.True(Directory.Exists(Storage.Real("RemovableDevices/USB1/MIZ-21C")));
         }
 
         [Fact]
@@ -67,15 +65,15 @@ namespace Utilities.Tests
             FileHandler.ClearLocalPictures();
             FileHandler.ClearLocalDFiles();
             FileHandler.ClearLocalTechniques();
-            Assert.Empty(Directory.GetFileSystemEntries(Real("Pictures/Miz21")));
-            Assert.Empty(Directory.GetFileSystemEntries(Real("Documents/Data Files")));
-            Assert.Empty(Directory.GetFileSystemEntries(Real("Documents/Applications")));
+            Assert.Empty(Directory.GetFileSystemEntries(Storage.Real("Pictures/Miz21")));
+            Assert.Empty(Directory.GetFileSystemEntries(Storage.Real("Documents/Data Files")));
+            Assert.Empty(Directory.GetFileSystemEntries(Storage.Real("Documents/Applications")));
 
             Assert.Throws<Exception>(() => FileHandler.ClearLocalCache());
-            Assert.True(File.Exists(Real("LocalCache/c.tmp")));
+            Assert.True(File.Exists(Storage.Real("LocalCache/c.tmp")));
             RestoredOptions.Restore();
             FileHandler.ClearLocalCache();
-            Assert.Empty(Directory.GetFileSystemEntries(Real("LocalCache")));
+            Assert.Empty(Directory.GetFileSystemEntries(Storage.Real("LocalCache")));
         }
 
         [Fact]
@@ -86,8 +84,8 @@ namespace Utilities.Tests
 
             FileHandler.RenameItem(FileHandler.GetFile(Storage.Folder(FileHandler.DocumentsLibrary(), "rename"), "old.txt"), "taken.txt");
 
-            Assert.Equal(new[] { "taken.txt" }, Directory.GetFiles(Real("Documents/rename")).Select(Path.GetFileName));
-            Assert.Equal("renamed", File.ReadAllText(Real("Documents/rename/taken.txt")));
+            Assert.Equal(new[] { "taken.txt" }, Directory.GetFiles(Storage.Real("Documents/rename")).Select(Path.GetFileName));
+            Assert.Equal("renamed", File.ReadAllText(Storage.Real("Documents/rename/taken.txt")));
         }
 
         [Fact]
@@ -102,8 +100,8 @@ namespace Utilities.Tests
             Assert.True(FileHandler.DeleteItem(Storage.Folder(folder, "tree")));
             Assert.True(FileHandler.DeleteItem(Storage.Folder(folder, "kept"), true));
 
-            Assert.Equal(new[] { "kept" }, Directory.GetFileSystemEntries(Real("Documents/delete")).Select(Path.GetFileName));
-            Assert.Empty(Directory.GetFileSystemEntries(Real("Documents/delete/kept")));
+            Assert.Equal(new[] { "kept" }, Directory.GetFileSystemEntries(Storage.Real("Documents/delete")).Select(Path.GetFileName));
+            Assert.Empty(Directory.GetFileSystemEntries(Storage.Real("Documents/delete/kept")));
         }
 
         [Fact]
@@ -115,7 +113,7 @@ namespace Utilities.Tests
 
             ulong free = await FileHandler.GetFreeSpace(folder);
             ulong margin = 50_000_000;
-            Assert.InRange((ulong)new DriveInfo(Real("Documents")).AvailableFreeSpace, free - margin, free + margin);
+            Assert.InRange((ulong)new DriveInfo(Storage.Real("Documents")).AvailableFreeSpace, free - margin, free + margin);
             // A USB write needs only its own size, a local one about 1 GB more.
             Assert.True(FileHandler.CheckDiskSpace(folder, true, free - margin));
             Assert.False(FileHandler.CheckDiskSpace(folder, false, free - margin));

@@ -24,10 +24,13 @@ namespace Utilities.Tests
             AppDomain.CurrentDomain.ProcessExit += (_, __) => Directory.Delete(Root, true);
         }
 
+        /// <summary>The real path of a file or folder under Root.</summary>
+        public static string Real(string relative) => Path.Combine(Root, relative);
+
         /// <summary>Writes a file under Root, making its folders, and gives its full path.</summary>
         public static string Write(string relative, string text)
         {
-            string path = Path.Combine(Root, relative);
+            string path = Real(relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
