@@ -271,6 +271,7 @@ namespace Utilities
                     {
                         b1 &= DeleteItem(sit);
                     }
+                    b = b1;
                     if (b1 && !just__kids_if_folder)
                     {
                         using var cts2 = new CancellationTokenSource();
@@ -332,7 +333,7 @@ namespace Utilities
             {
                 // A timeout or a property error counts as not enough space, so the method returns
                 // false.
-                fc = Task.Run(() => GetFreeSpace(f),cts.Token).GetAwaiter().GetResult();
+                fc = Task.Run(() => GetFreeSpace(f),cts.Token).WaitAsync(cts.Token).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {

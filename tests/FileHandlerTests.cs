@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -102,6 +103,28 @@ namespace Utilities.Tests
 
             Assert.Equal(new[] { "kept" }, Directory.GetFileSystemEntries(Storage.Real("Documents/delete")).Select(Path.GetFileName));
             Assert.Empty(Directory.GetFileSystemEntries(Storage.Real("Documents/delete/kept")));
+
+            // A file that can't be deleted (an immutable one can't be, even by root) keeps its
+            // folder, and the delete says so.
+            string stuck = Storage.Write("Documents/stuck/s.txt", "s");
+            if (Chattr("+i", stuck))
+            {
+                try
+                {
+                    Assert.False(FileHandler.DeleteItem(Storage.Folder(FileHandler.DocumentsLibrary(), "stuck")));
+                }
+                finally
+                {
+                    Chattr("-i", stuck);
+                }
+            }
+        }
+
+        static bool Chattr(string flag, string path)
+        {
+            using var chattr = Process.Start("chattr", new[] { flag, path });
+            chattr.WaitForExit();
+            return chattr.ExitCode == 0;
         }
 
         [Fact]
