@@ -56,10 +56,10 @@ namespace Utilities
         {
             Log.Info("Updating usb drive status");
             var folder = await FileHandler.GetUSBRootAsync();
-            UsbAvailable = folder != null;
-
             // An empty string, not null, means no drive is present.
             UsbRoot = folder?.Path ?? "";
+
+            UsbAvailable = folder != null;
         }
 
         private void StartUsbWatcher(CoreDispatcher dispatcher)

@@ -12,26 +12,27 @@ namespace Utilities.Tests
         {
             Storage.Drive(false);
             var options = new SystemOptions();
-            int presence = 0;
+            // Listeners read the root path when told of a change.
+            var roots = new List<string>();
             var changed = new List<string>();
-            options.UsbPresenceChanged += (_, __) => presence++;
-            options.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+            options.UsbPresenceChanged += (_, __) => roots.Add(SystemOptions.UsbRoot);
+            options.PropertyChanged += (_, e) => changed.Add(e.PropertyName + " " + SystemOptions.UsbRoot);
 
             await options.InitAsync(new CoreDispatcher(), true);
             Assert.True(options.UsbNotAvailable);
             Assert.Equal("", SystemOptions.UsbRoot);
 
             Storage.Drive(true);
-            await Storage.Until(() => SystemOptions.UsbRoot != "");
-            Assert.True(options.UsbAvailable);
+            await Storage.Until(() => options.UsbAvailable);
             Assert.False(options.UsbNotAvailable);
-            Assert.EndsWith(@"\RemovableDevices\USB1\MIZ-21C", SystemOptions.UsbRoot);
+            string root = SystemOptions.UsbRoot;
+            Assert.EndsWith(@"\RemovableDevices\USB1\MIZ-21C", root);
 
             Storage.Drive(false);
-            await Storage.Until(() => SystemOptions.UsbRoot == "");
-            Assert.False(options.UsbAvailable);
-            Assert.Equal(2, presence);
-            Assert.Equal(new[] { "UsbAvailable", "UsbNotAvailable", "UsbAvailable", "UsbNotAvailable" }, changed);
+            await Storage.Until(() => options.UsbNotAvailable);
+            Assert.Equal("", SystemOptions.UsbRoot);
+            Assert.Equal(new[] { root, "" }, roots);
+            Assert.Equal(new[] { "UsbAvailable " + root, "UsbNotAvailable " + root, "UsbAvailable ", "UsbNotAvailable " }, changed);
         }
     }
 }
