@@ -156,33 +156,37 @@ namespace Utilities
         void Delete(StorageFile f, bool discreet)
         {
             if (f is null) return;
-            // A file already queued is not queued twice; a queued copy wins over a later delete,
-            // and the user is told.
-            foreach (var i in todo)
+            // The queue and its counts are shared with the worker, so they change under its lock.
+            lock (todo)
             {
-                if (i.Item1.IsEqual(f))
+                // A file already queued is not queued twice; a queued copy wins over a later
+                // delete, and the user is told.
+                foreach (var i in todo)
                 {
-                    if (i.Item2 is null)
+                    if (i.Item1.IsEqual(f))
                     {
-                        Log.Info("error " + f.Name + " is already scheduled to be deleted");
-                        return;
-                    }
-                    else
-                    {
-                        Log.Info("error " + f.Name + " is already scheduled to be copied to " + i.Item2.Name);
-                        Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate("Cannot delete {0}\nIt is scheduled for copying"), f.Name), false, f, null));
-                        return;
+                        if (i.Item2 is null)
+                        {
+                            Log.Info("error " + f.Name + " is already scheduled to be deleted");
+                            return;
+                        }
+                        else
+                        {
+                            Log.Info("error " + f.Name + " is already scheduled to be copied to " + i.Item2.Name);
+                            Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate("Cannot delete {0}\nIt is scheduled for copying"), f.Name), false, f, null));
+                            return;
+                        }
                     }
                 }
+                todo.Add((f, null));
+                if (!discreet)
+                {
+                    // Discreet jobs count toward Remain but not Total, so they stay out of the
+                    // visible job total.
+                    Total++;
+                }
+                Remain++;
             }
-            todo.Add((f, null));
-            if (!discreet)
-            {
-                // Discreet jobs count toward Remain but not Total, so they stay out of the visible
-                // job total.
-                Total++;
-            }
-            Remain++;
         }
         void Export(StorageFile f, bool force)
         {
@@ -213,12 +217,15 @@ namespace Utilities
             }
             // Copies are queued without the duplicate check used for deletes, so the same file may
             // be copied more than once.
-            todo.Add((f, dest));
-            if (!discreet)
+            lock (todo)
             {
-                Total++;
+                todo.Add((f, dest));
+                if (!discreet)
+                {
+                    Total++;
+                }
+                Remain++;
             }
-            Remain++;
         }
         public async Task QueueCopy(StorageFolder d, StorageFolder dest, bool force = false)
         {
@@ -256,16 +263,22 @@ namespace Utilities
             }
             // The folder is queued after all of its contents, so HandleDir deletes it only once
             // everything inside has been processed in order.
-            todo.Add((d, null));
-            if (!discreet)
+            lock (todo)
             {
-                Total++;
+                todo.Add((d, null));
+                if (!discreet)
+                {
+                    Total++;
+                }
+                Remain++;
             }
-            Remain++;
         }
         public async Task DeleteFolderContents(StorageFolder d, bool kickoff = true)
         {
-            await Delete(d, true);
+            foreach (var f in await d.GetItemsAsync())
+            {
+                await Delete(f, false, false, true);
+            }
             if (kickoff) Kickoff();
         }
         void Export(StorageFolder d)
@@ -284,75 +297,82 @@ namespace Utilities
         {
             // Only one worker runs at a time; a call while it is busy does nothing, and new items
             // are picked up by the running loop or its continuation.
-            if (worker is null || worker.IsCompleted)
+            // The check and the start are one step under the queue's lock, so a caller and the
+            // worker's continuation never both start a worker.
+            lock (todo)
             {
-                try
+                if (worker is null || worker.IsCompleted)
                 {
-                    var sch = SynchronizationContext.Current is not null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current;
-
-                    // The worker runs on the thread pool; only the continuation is posted back to
-                    // the caller's synchronization context, so Kickoff restarts and the Total
-                    // reset happen there when one exists.
-                    worker = Task.Run(
-                    async () =>
-                {
-                    int i;
-                    for (i = 0; i < todo.Count; i++)
+                    try
                     {
-                        var (f, dest) = todo[i];
-                        if (f is StorageFile sf)
+                        var sch = SynchronizationContext.Current is not null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current;
+
+                        // The worker runs on the thread pool; only the continuation is posted back to
+                        // the caller's synchronization context, so Kickoff restarts and the Total
+                        // reset happen there when one exists.
+                        worker = Task.Run(
+                        async () =>
+                    {
+                        int i;
+                        for (i = 0; i < todo.Count; i++)
                         {
-                            await HandleFile(sf, dest);
-                        }
-                        else
-                        {
-                            await HandleDir(f as StorageFolder);
+                            IStorageItem2 f;
+                            StorageFolder dest;
+                            lock (todo) (f, dest) = todo[i];
+                            if (f is StorageFile sf)
+                            {
+                                await HandleFile(sf, dest);
+                            }
+                            else
+                            {
+                                await HandleDir(f as StorageFolder);
+                            }
+                            if (Dispatcher is not null)
+                            {
+                                await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => Remain--);
+                            }
+                            else
+                            {
+                                lock (todo) Remain--;
+                            }
                         }
                         if (Dispatcher is not null)
                         {
-                            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => Remain--);
+                            // Only the first i entries are removed, and the removal is posted to the
+                            // dispatcher like the queueing calls, so entries added after the loop
+                            // ended stay queued.
+                            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => todo.RemoveRange(0, i));
                         }
                         else
                         {
-                            Remain--;
+                            lock (todo) todo.RemoveRange(0, i);
                         }
-                    }
-                    if (Dispatcher is not null)
+                    }).ContinueWith(
+                    async _ =>
                     {
-                        // Only the first i entries are removed, and the removal is posted to the
-                        // dispatcher like the queueing calls, so entries added after the loop
-                        // ended stay queued.
-                        await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => todo.RemoveRange(0, i));
+                        // Entries queued after the loop read Count but before the removal are still
+                        // pending here, so the worker is started again instead of letting them wait
+                        // for the next Kickoff.
+                        if (todo.Count > 0)
+                        {
+                            // This continuation is still the running worker, so it steps aside first.
+                            worker = null;
+                            Kickoff();
+                        }
+                        else
+                        {
+                            // Total is cleared only after a short pause once the queue is empty, so
+                            // the screen can show the finished count briefly before InfoAvailable may
+                            // turn false; jobs queued during the pause keep it.
+                            await Task.Delay(1500);
+                            lock (todo) if (Remain == 0) Total = 0;
+                        }
+                    }, sch);
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        todo.RemoveRange(0, i);
+                        Log.Info("Something went poorly in file handler", ex);
                     }
-                }).ContinueWith(
-                async _ =>
-                {
-                    // Entries queued after the loop read Count but before the removal are still
-                    // pending here, so the worker is started again instead of letting them wait
-                    // for the next Kickoff.
-                    if (todo.Count > 0)
-                    {
-                        // This continuation is still the running worker, so it steps aside first.
-                        worker = null;
-                        Kickoff();
-                    }
-                    else
-                    {
-                        // Total is cleared only after a short pause once the queue is empty, so
-                        // the screen can show the finished count briefly before InfoAvailable may
-                        // turn false.
-                        await Task.Delay(1500);
-                        Total = 0;
-                    }
-                }, sch);
-                }
-                catch (Exception ex)
-                {
-                    Log.Info("Something went poorly in file handler", ex);
                 }
             }
         }

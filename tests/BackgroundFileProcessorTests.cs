@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.UI.Core;
 using Xunit;
@@ -23,13 +25,60 @@ namespace Utilities.Tests
             await Processor.DeleteFolderContents(Storage.Folder(folder, "contents"), false);
             // f.txt, t.txt, sub, u.txt and tree are counted in Total; the discreet contents only in Remain.
             Assert.Equal(5, Processor.Total);
-            Assert.Equal(7, Processor.Remain);
+            Assert.Equal(6, Processor.Remain);
             Processor.Kickoff();
             await Storage.Done();
 
             Assert.False(File.Exists(Storage.Real("Documents/bgdelete/f.txt")));
             Assert.False(Directory.Exists(Storage.Real("Documents/bgdelete/tree")));
             Assert.False(File.Exists(Storage.Real("Documents/bgdelete/contents/c.txt")));
+            Assert.True(Directory.Exists(Storage.Real("Documents/bgdelete/contents")));
+        }
+
+        [Fact]
+        public async Task JobsQueuedWhileTheWorkerRunsAreAllRun()
+        {
+            // A job queued on the dispatcher just as the worker's loop ends, after its last count.
+            Storage.Write("Documents/late/first.txt", "f");
+            Storage.Write("Documents/late/late.txt", "l");
+            var folder = Storage.Folder(FileHandler.DocumentsLibrary(), "late");
+            var dispatcher = new CoreDispatcher();
+            bool queued = false;
+            PropertyChangedEventHandler queueLate = (_, e) =>
+            {
+                if (e.PropertyName == "Remain" && Processor.Remain == 0 && !queued)
+                {
+                    queued = true;
+                    _ = dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => { Thread.Sleep(200); _ = Processor.Delete(FileHandler.GetFile(folder, "late.txt")); });
+                }
+            };
+            Processor.Dispatcher = dispatcher;
+            Processor.PropertyChanged += queueLate;
+            await Processor.Delete(FileHandler.GetFile(folder, "first.txt"));
+            await Storage.Done();
+            Processor.PropertyChanged -= queueLate;
+            Processor.Dispatcher = null;
+            Assert.Empty(Directory.GetFiles(Storage.Real("Documents/late")));
+
+            // Without a dispatcher, the caller deletes a queued file again and again, leaving the
+            // worker a moment between scans, while the worker runs through a long queue.
+            for (int round = 0; round < 2; round++)
+            {
+                for (int i = 0; i < 1000; i++)
+                    Storage.Write($"Documents/many/{round}/{i}.txt", "m");
+                var many = Storage.Folder(FileHandler.DocumentsLibrary(), "many", round.ToString());
+                for (int i = 0; i < 1000; i++)
+                    await Processor.Delete(FileHandler.GetFile(many, $"{i}.txt"), false);
+                var last = FileHandler.GetFile(many, "999.txt");
+                Processor.Kickoff();
+                while (Processor.Remain > 0)
+                {
+                    await Processor.Delete(last);
+                    Thread.SpinWait(500);
+                }
+            }
+            await Storage.Done();
+            Assert.Empty(Directory.GetFiles(Storage.Real("Documents/many"), "*", SearchOption.AllDirectories));
         }
 
         [Fact]
