@@ -13,8 +13,8 @@ namespace Utilities
     {
         protected static readonly MetroLog.ILogger Log = MetroLog.LogManagerFactory.DefaultLogManager.GetLogger<BackgroundFileProcessor>();
 
-        int t = 0;
-        int r = 0;
+        int total = 0;
+        int remain = 0;
 
         readonly List<(IStorageItem2, StorageFolder)> todo = new List<(IStorageItem2, StorageFolder)>();
 
@@ -31,12 +31,12 @@ namespace Utilities
 
         public int Total
         {
-            get => t;
+            get => total;
             set
             {
-                if (t != value)
+                if (total != value)
                 {
-                    t = value;
+                    total = value;
                     Notify("Total");
                     Notify("InfoAvailable");
                 }
@@ -44,12 +44,12 @@ namespace Utilities
         }
         public int Remain
         {
-            get => r;
+            get => remain;
             set
             {
-                if (r != value)
+                if (remain != value)
                 {
-                    r = value;
+                    remain = value;
                     Notify("Remain");
                 }
             }
