@@ -133,10 +133,8 @@ namespace Utilities
             }
             else if (i is StorageFolder d)
             {
-                {
-                    await Delete(d, discreet);
-                    if (kickoff) Kickoff();
-                }
+                await Delete(d, discreet);
+                if (kickoff) Kickoff();
             }
         }
         public void Export(IStorageItem i, bool kickoff = true, bool force = false)
@@ -291,7 +289,7 @@ namespace Utilities
             }
         }
 
-        public Windows.UI.Core.CoreDispatcher Dispatcher { get; set; }
+        public CoreDispatcher Dispatcher { get; set; }
         Task worker;
         public void Kickoff()
         {
@@ -452,7 +450,7 @@ namespace Utilities
                 {
                     var task1 = f.GetBasicPropertiesAsync().AsTask();
                     var task2 = fsf.GetBasicPropertiesAsync().AsTask();
-                    await Task.WhenAll(new Task<Windows.Storage.FileProperties.BasicProperties>[] { task1, task2 });
+                    await Task.WhenAll(task1, task2);
                     // An existing file of the same name counts as already copied only if the sizes
                     // match; a mismatch returns false and the file is not overwritten.
                     return task1.Result.Size == task2.Result.Size;
