@@ -189,8 +189,8 @@ namespace Utilities
                 {
                     // The timeout covers only opening the stream. Reading the lines after that has
                     // no time limit.
-                    using var a = Task.Run(() => infoFile.OpenStreamForReadAsync(), cts.Token).GetAwaiter().GetResult();
-                    using StreamReader sr = new StreamReader(a);
+                    using var stream = Task.Run(() => infoFile.OpenStreamForReadAsync(), cts.Token).GetAwaiter().GetResult();
+                    using StreamReader sr = new StreamReader(stream);
                     while (!sr.EndOfStream)
                     {
                         // Each line has the form key|text0|text1|..., and the enum value of lang
@@ -267,9 +267,9 @@ namespace Utilities
                     // recursively starts its own timer.
                     var d = Task.Run(() => folder.GetItemsAsync().AsTask(cts.Token), cts.Token);
                     bool b1 = true;
-                    foreach (var sit in d.GetAwaiter().GetResult())
+                    foreach (var child in d.GetAwaiter().GetResult())
                     {
-                        b1 &= DeleteItem(sit);
+                        b1 &= DeleteItem(child);
                     }
                     b = b1;
                     if (b1 && !just__kids_if_folder)
@@ -326,14 +326,14 @@ namespace Utilities
         }
         public static bool CheckDiskSpace(StorageFolder f, bool to_usb, ulong sz_to_write)
         {
-            ulong fc = 0;
+            ulong free = 0;
             using var cts = new CancellationTokenSource();
             cts.CancelAfter(TimeSpan.FromSeconds(TimeoutSeconds));
             try
             {
                 // A timeout or a property error counts as not enough space, so the method returns
                 // false.
-                fc = Task.Run(() => GetFreeSpace(f),cts.Token).WaitAsync(cts.Token).GetAwaiter().GetResult();
+                free = Task.Run(() => GetFreeSpace(f),cts.Token).WaitAsync(cts.Token).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -343,7 +343,7 @@ namespace Utilities
             // A local write must leave about 1 GB spare, while a USB write needs only its own
             // size. For example, writing 200 MB locally needs at least 1,200,000,000 bytes free.
             // The addition can wrap if sz_to_write is close to ulong.MaxValue.
-            return fc >= ((to_usb) ? sz_to_write : sz_to_write + 1000000000);
+            return free >= ((to_usb) ? sz_to_write : sz_to_write + 1000000000);
         }
         public static StorageFolder GetFolder(StorageFolder baseFolder, string folder)
         {
