@@ -445,11 +445,11 @@ namespace Utilities
                     await f.DeleteAsync();
                     return true;
                 }
-                var itm = await dest.TryGetItemAsync(f.Name);
-                if (itm is StorageFile fsf)
+                var existing = await dest.TryGetItemAsync(f.Name);
+                if (existing is StorageFile existingFile)
                 {
                     var task1 = f.GetBasicPropertiesAsync().AsTask();
-                    var task2 = fsf.GetBasicPropertiesAsync().AsTask();
+                    var task2 = existingFile.GetBasicPropertiesAsync().AsTask();
                     await Task.WhenAll(task1, task2);
                     // An existing file of the same name counts as already copied only if the sizes
                     // match; a mismatch returns false and the file is not overwritten.
